@@ -1,0 +1,433 @@
+using System;
+using System.Windows.Browser;
+namespace Jaldelio.NCryptoki
+{
+    /// <summary>
+    /// Every getter reads its value through the inherited Attributes lookup. The cast throws
+    /// InvalidCastException if the token returns something other than a byte array.
+    /// </summary>
+    [ScriptableType]
+    public class DSAPrivateKey : PrivateKey
+    {
+        internal DSAPrivateKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        /// <summary>
+        /// The indexer keys on the numeric attribute type. The DSA public key class below uses the
+        /// same numbers for its domain parameters, so keep the two classes in step.
+        /// </summary>
+        public byte[] Prime
+        {
+            get
+            {
+                return (byte[])Attributes[304]
+                    .AttributeValue;
+            }
+        }
+
+        public byte[] SubPrime
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[305].AttributeValue;
+            }
+        }
+
+        public byte[] Base
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[306].AttributeValue;
+            }
+        }
+
+        /// <summary>
+        /// Attribute 17 is also read as KeyValue by DSAPublicKey and ECPrivateKey, and as
+        /// FeatureValue by HardwareFeature.
+        /// </summary>
+        public byte[] KeyValue
+        {
+            get
+            {
+                return (byte[])Attributes[17]
+                    .AttributeValue;
+            }
+        }
+    }
+
+    /// <summary>
+    /// This mirrors DSAPrivateKey attribute for attribute. Only the base class differs.
+    /// </summary>
+    [ScriptableType]
+    public class DSAPublicKey : PublicKey
+    {
+        internal DSAPublicKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        public byte[] Prime
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[304].AttributeValue;
+            }
+        }
+
+        public byte[] SubPrime
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[305].AttributeValue;
+            }
+        }
+
+        public byte[] Base
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[306].AttributeValue;
+            }
+        }
+
+        public byte[] KeyValue
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[17].AttributeValue;
+            }
+        }
+    }
+
+    /// <summary>
+    /// EC keys read 384 for ECParameters. Only the public key also exposes 385.
+    /// </summary>
+    [ScriptableType]
+    public class ECPrivateKey : PrivateKey
+    {
+        internal ECPrivateKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        public byte[] ECParameters
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[384].AttributeValue;
+            }
+        }
+
+        public byte[] KeyValue
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[17].AttributeValue;
+            }
+        }
+    }
+
+    [ScriptableType]
+    public class ECPublicKey : PublicKey
+    {
+        internal ECPublicKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        public byte[] ECParameters
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[384].AttributeValue;
+            }
+        }
+
+        public byte[] ECPoint
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[385].AttributeValue;
+            }
+        }
+    }
+
+    /// <summary>
+    /// A hardware feature is a CryptokiObject, not a Storage object. Key-only members such as Label
+    /// are not inherited here.
+    /// </summary>
+    [ScriptableType]
+    public class HardwareFeature : CryptokiObject
+    {
+        /// <summary>
+        /// The feature type constants are plain values for comparison with FeatureType. The class
+        /// never reads them itself.
+        /// </summary>
+        public const int CKH_MONOTONIC_COUNTER = 0x00000001;
+        public const int CKH_CLOCK = 0x00000002;
+        public const int CKH_USER_INTERFACE = 0x00000003;
+        /// <summary>
+        /// unchecked is needed because the high-bit value does not fit in a signed int. It becomes
+        /// int.MinValue.
+        /// </summary>
+        public const int CKH_VENDOR_DEFINED = unchecked((int)0x80000000);
+
+        internal HardwareFeature(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        public int FeatureType
+        {
+            get
+            {
+                // The stored value is boxed, so unboxing with (int) throws if the token gives any
+                // other numeric type.
+                return
+                    (int)Attributes[768]
+                    .AttributeValue;
+            }
+        }
+
+        public byte[] FeatureValue
+        {
+            get
+            {
+                return (byte[])
+                    Attributes[17].AttributeValue;
+            }
+        }
+    }
+
+    [ScriptableType]
+    public class InternalException : SystemException
+    {
+        public InternalException(string msg)
+            : base(msg)
+        {
+        }
+    }
+
+    /// <summary>
+    /// KEA keys reuse the DSA layout unchanged and add no attributes of their own.
+    /// </summary>
+    [ScriptableType]
+    public class KEAPrivateKey : DSAPrivateKey
+    {
+        internal KEAPrivateKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+    }
+
+    [ScriptableType]
+    public class KEAPublicKey : DSAPublicKey
+    {
+        internal KEAPublicKey(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The constants below are also the lookup table for KeyTypeName. Any public static field added
+    /// to Key is scanned by that reflection loop and must hold an int, or the cast there throws.
+    /// </summary>
+    [ScriptableType]
+    public class Key : Storage
+    {
+        public const int CKK_RSA = 0x00000000;
+        public const int CKK_DSA = 0x00000001;
+        public const int CKK_DH = 0x00000002;
+        /// <summary>
+        /// CKK_ECDSA and CKK_EC share the value 3, as do CKK_CAST5 and CKK_CAST128. The name
+        /// returned for such a key depends on the order GetMembers yields, and that order is not
+        /// guaranteed.
+        /// </summary>
+        public const int CKK_ECDSA = 0x00000003;
+        public const int CKK_EC = 0x00000003;
+        public const int CKK_X9_42_DH = 0x00000004;
+        public const int CKK_KEA = 0x00000005;
+        public const int CKK_GENERIC_SECRET = 0x00000010;
+        public const int CKK_RC2 = 0x00000011;
+        public const int CKK_RC4 = 0x00000012;
+        public const int CKK_DES = 0x00000013;
+        public const int CKK_DES2 = 0x00000014;
+        public const int CKK_DES3 = 0x00000015;
+        public const int CKK_CAST = 0x00000016;
+        public const int CKK_CAST3 = 0x00000017;
+        public const int CKK_CAST5 = 0x00000018;
+        public const int CKK_CAST128 = 0x00000018;
+        public const int CKK_RC5 = 0x00000019;
+        public const int CKK_IDEA = 0x0000001a;
+        public const int CKK_SKIPJACK = 0x0000001b;
+        public const int CKK_BATON = 0x0000001c;
+        public const int CKK_JUNIPER = 0x0000001d;
+        public const int CKK_CDMF = 0x0000001e;
+        public const int CKK_AES = 0x0000001f;
+        public const int CKK_BLOWFISH = 0x00000020;
+        public const int CKK_TWOFISH = 0x00000021;
+        /// <summary>
+        /// unchecked turns the high bit into int.MinValue so it fits in a signed int.
+        /// </summary>
+        public const int CKK_VENDOR_DEFINED = unchecked((int)0x80000000);
+
+        internal Key(int hObject, int hSession, INCryptokiMngd nc)
+            : base(hObject, hSession, nc)
+        {
+        }
+
+        public int KeyType
+        {
+            get
+            {
+                return (int)Attributes[256]
+                    .AttributeValue;
+            }
+        }
+
+        /// <summary>
+        /// This is a reverse lookup from the numeric key type to a constant name. For example, 0x1f
+        /// matches CKK_AES and returns "AES". A value with no constant, such as 0x80000001, yields
+        /// "Unknown(80000001)".
+        /// </summary>
+        public string KeyTypeName
+        {
+            get
+            {
+                Type t = typeof(Key);
+                // GetMembers without FlattenHierarchy returns only the static members declared on
+                // Key itself, so constants on base classes are not searched.
+                var fs = t.GetMembers(System.Reflection.BindingFlags.Public |
+                                      System.Reflection.BindingFlags.Static);
+                int keyType = KeyType;
+
+                foreach (var f in fs)
+                {
+                    var name = f.Name.Replace("Key.", string.Empty);
+                    int val = (int)t.InvokeMember(
+                                name,
+                                System.Reflection.BindingFlags.GetField |
+                                System.Reflection.BindingFlags.Static |
+                                System.Reflection.BindingFlags.Public,
+                                null, null, null);
+
+                    if (keyType == val)
+                    {
+                        // This removes the four-character "CKK_" prefix. Every constant scanned
+                        // must therefore have a name of at least four characters, or Substring
+                        // throws.
+                        return name.Substring(4);
+                    }
+                }
+
+                // {0:X} prints the value as uppercase hex without a "0x" prefix.
+                return "Unknown(" + string.Format("{0:X}", keyType) + ")";
+            }
+        }
+
+        public int KeyGenMechanismType
+        {
+            get
+            {
+                return (int)Attributes[358]
+                    .AttributeValue;
+            }
+        }
+
+        public string KeyGenMechanismTypeName
+        {
+            get
+            {
+                Type t = typeof(Key);
+                var fs = t.GetMembers(System.Reflection.BindingFlags.Public |
+                                      System.Reflection.BindingFlags.Static);
+                int mechType = KeyGenMechanismType;
+
+                foreach (var f in fs)
+                {
+                    var name = f.Name.Replace("Key.", string.Empty);
+                    int val = (int)t.InvokeMember(
+                                name,
+                                System.Reflection.BindingFlags.GetField |
+                                System.Reflection.BindingFlags.Static |
+                                System.Reflection.BindingFlags.Public,
+                                null, null, null);
+
+                    if (mechType == val)
+                    {
+                        return name.Substring(4);
+                    }
+                }
+
+                return "Unknown(" + string.Format("{0:X}", mechType) + ")";
+            }
+        }
+
+        public byte[] ID
+        {
+            get
+            {
+                return (byte[])Attributes[258].AttributeValue;
+            }
+        }
+
+        /// <summary>
+        /// The dates are read as strings. No parsing or validation is done here.
+        /// </summary>
+        public string StartDate
+        {
+            get
+            {
+                return (string)Attributes[272]
+                    .AttributeValue;
+            }
+        }
+
+        public string EndDate
+        {
+            get
+            {
+                return (string)Attributes[273]
+                    .AttributeValue;
+            }
+        }
+
+        public bool Derive
+        {
+            get
+            {
+                return (bool)Attributes[268]
+                    .AttributeValue;
+            }
+        }
+
+        public bool Local
+        {
+            get
+            {
+                return (bool)Attributes[355]
+                    .AttributeValue;
+            }
+        }
+
+        public override string ToString()
+        {
+            // Reading KeyTypeName reflects over all constants and queries the token, so ToString
+            // costs a round trip to the token.
+            return KeyTypeName + ": " + Label;
+        }
+    }
+}
