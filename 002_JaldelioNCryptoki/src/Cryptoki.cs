@@ -1,7 +1,104 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Browser;
 namespace Jaldelio.NCryptoki
 {
+    /// <summary>
+    /// The entry point: attaches to a native PKCS#11 (Cryptoki) library and gives its information
+    /// and its slots.
+    /// </summary>
+    [ScriptableType]
+    public class Cryptoki
+    {
+        private INCryptokiMngd m_provider;
+
+        /// <summary>
+        /// Loads the library, then checks the licence.
+        /// </summary>
+        /// <param name="cryptokiLib">the path of the PKCS#11 library</param>
+        /// <param name="licensee">the licensee's name</param>
+        /// <param name="productKey">the product key</param>
+        public Cryptoki(String cryptokiLib, String licensee, String productKey)
+        {
+            m_provider = new NativeCryptokiProvider();
+            Int32 rv = m_provider.Attach2NativeCryptoki(cryptokiLib, licensee, productKey);
+
+            if (rv != 0)
+                throw new CryptokiException(rv);
+        }
+        /// <summary>
+        /// Initializes the library; it must be called before any other call.
+        /// </summary>
+        /// <param name="multithreading">whether the library may use the OS's locking for threads</param>
+        /// <returns></returns>
+        public Int32 Initialize(Boolean multithreading)
+        {
+            return m_provider.C_Initialize(multithreading);
+        }
+        /// <summary>
+        /// Ends the use of the library.
+        /// </summary>
+        /// <returns></returns>
+        public Int32 Finalize()
+        {
+            return m_provider.C_Finalize(IntPtr.Zero);
+        }
+        /// <summary>
+        /// Gets the general information about the library.
+        /// </summary>
+        public CryptokiInfo Info
+        {
+            get
+            {
+                CryptokiInfo info = new CryptokiInfo();
+                Int32 rv = m_provider.C_GetInfo(info);
+
+                if (rv != 0)
+                    throw new CryptokiException(rv);
+
+                return info;
+            }
+        }
+        /// <summary>
+        /// Gets the slots of the library.
+        /// </summary>
+        /// <param name="tokenPresent">only the slots with a token in them</param>
+        /// <returns></returns>
+        public SlotList GetSlotList(Boolean tokenPresent)
+        {
+            List<Slot> slots = new List<Slot>();
+            Int32 rv = m_provider.C_GetSlotList(tokenPresent, slots);
+
+            if (rv != 0)
+                throw new CryptokiException(rv);
+
+            return new SlotList(slots);
+        }
+        /// <summary>
+        /// Waits for a slot event, such as a token put in or taken out.
+        /// </summary>
+        /// <param name="flags">CKF_DONT_BLOCK (1) to return at once</param>
+        /// <returns>the slot where the event happened</returns>
+        public Slot WaitForSlotEvent(Int32 flags)
+        {
+            Int32 slotId;
+            Int32 rv = m_provider.C_WaitForSlotEvent(flags, out slotId);
+
+            if (rv != 0)
+                throw new CryptokiException(rv);
+
+            return new Slot(slotId, m_provider);
+        }
+        /// <summary>
+        /// Unloads the library.
+        /// </summary>
+        /// <returns></returns>
+        public Int32 Detach()
+        {
+            return m_provider.Detach();
+        }
+    }
+
     /// <summary>
     /// Every getter reads its value through the inherited Attributes lookup. The cast throws
     /// InvalidCastException if the token returns something other than a byte array.

@@ -103,7 +103,7 @@ namespace Jaldelio.NCryptoki
             {
             {CKR_OK, "CKR_OK"},
             {CKR_CANCEL, "CKR_CANCEL"},
-            {CKR_HOST_MEMORY, "CKR_HOST_MEMMORY"},
+            {CKR_HOST_MEMORY, "CKR_HOST_MEMORY"},
             {CKR_SLOT_ID_INVALID, "CKR_SLOT_ID_INVALID"},
             {CKR_GENERAL_ERROR, "CKR_GENERAL_ERROR"},
             {CKR_FUNCTION_FAILED, "CKR_FUNCTION_FAILED"},

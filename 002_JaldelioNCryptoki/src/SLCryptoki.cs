@@ -16,6 +16,34 @@ internal sealed class DecodeTables
 		11, 12, 13, 14, 15, 16, 17, 18, 19, 20, 
 		21, 22, 23, 24, 25, 255, 255, 255, 255, 255
 	};
+
+	/// <summary>
+	/// Decodes length characters of base-32 text from offset on, five bits a character, into bytes;
+	/// a character that is not base-32 throws FormatException.
+	/// </summary>
+	internal static byte[] Decode(string text, int offset, int length)
+	{
+		byte[] result = new byte[length * 5 / 8];
+		int buffer = 0;
+		int bits = 0;
+		int pos = 0;
+		for (int i = offset; i < offset + length; i++)
+		{
+			int value = decodeMap[text[i] - '0'];
+			if (value == 255)
+			{
+				throw new FormatException();
+			}
+			buffer = (buffer << 5 | value) & 0xFFF;
+			bits += 5;
+			if (bits >= 8)
+			{
+				bits -= 8;
+				result[pos++] = (byte)(buffer >> bits);
+			}
+		}
+		return result;
+	}
 }
 internal sealed partial class NativeLibrary : IDisposable
 {

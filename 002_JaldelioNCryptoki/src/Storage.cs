@@ -38,7 +38,7 @@ namespace Jaldelio.NCryptoki
             {
                 // Each getter reads the attribute from Attributes and unboxes it, so a missing or
                 // differently typed attribute throws here rather than returning a default value.
-                return (Boolean)Attributes[CryptokiAttribute.CKA_TOKEN].AttributeValue;
+                return (Boolean)Attributes[ObjectAttribute.CKA_TOKEN].AttributeValue;
             }
         }
         /// <summary>
@@ -48,7 +48,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (String)Attributes[CryptokiAttribute.CKA_LABEL].AttributeValue;
+                return (String)Attributes[ObjectAttribute.CKA_LABEL].AttributeValue;
             }
         }
         /// <summary>
@@ -61,7 +61,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Boolean)Attributes[CryptokiAttribute.CKA_PRIVATE].AttributeValue;
+                return (Boolean)Attributes[ObjectAttribute.CKA_PRIVATE].AttributeValue;
             }
         }
         /// <summary>
@@ -71,7 +71,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Boolean)Attributes[CryptokiAttribute.CKA_MODIFIABLE].AttributeValue;
+                return (Boolean)Attributes[ObjectAttribute.CKA_MODIFIABLE].AttributeValue;
             }
         }
     }

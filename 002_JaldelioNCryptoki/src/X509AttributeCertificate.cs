@@ -27,7 +27,7 @@ namespace Jaldelio.NCryptoki
             {
                 // The getter unboxes the attribute value as a byte array and throws if the
                 // attribute is absent or holds another type.
-                return (Byte[])Attributes[CryptokiAttribute.CKA_AC_ISSUER].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_AC_ISSUER].AttributeValue;
             }
         }
         /// <summary>
@@ -37,7 +37,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Byte[])Attributes[CryptokiAttribute.CKA_OWNER].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_OWNER].AttributeValue;
             }
         }
         /// <summary>
@@ -47,7 +47,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Byte[])Attributes[CryptokiAttribute.CKA_ATTR_TYPES].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_ATTR_TYPES].AttributeValue;
             }
         }
     }

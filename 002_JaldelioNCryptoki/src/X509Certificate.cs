@@ -27,7 +27,7 @@ namespace Jaldelio.NCryptoki
             {
                 // Each property fetches its attribute value and casts it to a byte array, so a
                 // missing attribute throws rather than returning null.
-                return (Byte[])Attributes[CryptokiAttribute.CKA_ISSUER].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_ISSUER].AttributeValue;
             }
         }
         /// <summary>
@@ -37,7 +37,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Byte[])Attributes[CryptokiAttribute.CKA_SUBJECT].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_SUBJECT].AttributeValue;
             }
         }
         /// <summary>
@@ -47,7 +47,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (Byte[])Attributes[CryptokiAttribute.CKA_ID].AttributeValue;
+                return (Byte[])Attributes[ObjectAttribute.CKA_ID].AttributeValue;
             }
         }
     }
