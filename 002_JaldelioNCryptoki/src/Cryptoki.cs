@@ -448,9 +448,9 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                Type t = typeof(Key);
-                var fs = t.GetMembers(System.Reflection.BindingFlags.Public |
-                                      System.Reflection.BindingFlags.Static);
+                Type t = typeof(Mechanism);
+                var fs = t.GetFields(System.Reflection.BindingFlags.Public |
+                                     System.Reflection.BindingFlags.Static);
                 int mechType = KeyGenMechanismType;
 
                 foreach (var f in fs)

@@ -1135,8 +1135,9 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_InitToken(int session, IList<byte> oldPIN, String label)
   {
-    // The label is UTF-8 encoded with no padding or length argument; a null oldPIN throws.
-    int rc = m_Natives.C_InitToken(session, ToArray(oldPIN), oldPIN.Count, Encoding.UTF8.GetBytes(label));
+    // The label is UTF-8 encoded and blank padded to the 32 bytes that the library reads; a null
+    // oldPIN throws.
+    int rc = m_Natives.C_InitToken(session, ToArray(oldPIN), oldPIN.Count, Encoding.UTF8.GetBytes(label.PadRight(32)));
     return rc;
   }
 

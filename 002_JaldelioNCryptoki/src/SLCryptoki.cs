@@ -761,12 +761,12 @@ internal sealed class NativeLibraryLoader
 
 	private static IntPtr AllocateLocal(int cb)
 	{
-		return NativeLibraryLoader.LocalAlloc(64, cb);
+		return Marshal.AllocHGlobal(cb);
 	}
 
 	private static void FreeLocal(IntPtr data)
 	{
-		NativeLibraryLoader.LocalFree(data);
+		Marshal.FreeHGlobal(data);
 	}
 }
 /// <summary>
