@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Browser;
 using Jaldelio.NCryptoki;
@@ -81,9 +82,24 @@ namespace Tests
         [Fact]
         public void AttachToAFileThatIsNoModuleThrowsTheLoadersError()
         {
+            // A program of its own, which catches the failed attach and collects garbage: the test host
+            // ignores an exception in a finalizer, which would end a program.
             string notAModule = Path.GetTempFileName();
-            InternalException error = Assert.Throws<InternalException>(() => new Cryptoki(notAModule, null, null));
-            Assert.StartsWith("error loading library: " + notAModule, error.Message);
+            string program = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".cs");
+            File.WriteAllText(program, "try { new Jaldelio.NCryptoki.Cryptoki(\"" + notAModule + "\", null, null); }\n"
+                + "catch (Jaldelio.NCryptoki.InternalException e) { Console.WriteLine(e.Message); }\n"
+                + "GC.Collect();\nGC.WaitForPendingFinalizers();\n");
+            ProcessStartInfo start = new ProcessStartInfo("csharp", "\"-r:" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Jaldelio.NCryptoki.dll") + "\" \"" + program + "\"");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                Assert.StartsWith("error loading library: " + notAModule, output);
+                Assert.Equal(0, process.ExitCode);
+            }
+            File.Delete(program);
             File.Delete(notAModule);
         }
     }

@@ -40,14 +40,15 @@ internal sealed partial class NativeLibrary
     }
 
     /// <summary>
-    /// Closes the module once; later calls do nothing.
+    /// Closes the module once, if it was opened; later calls do nothing.
     /// </summary>
     private void Dispose(bool disposing)
     {
         if (!this.disposed)
         {
             this.disposed = true;
-            NativeLibraryLoader.CloseLibrary(this.libraryHandle);
+            if (this.libraryHandle != IntPtr.Zero)
+                NativeLibraryLoader.CloseLibrary(this.libraryHandle);
             this.libraryHandle = IntPtr.Zero;
         }
     }
