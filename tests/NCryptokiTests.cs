@@ -45,6 +45,7 @@ namespace Tests
         public void AttributeNameIsTheConstantLessItsPrefix()
         {
             Assert.Equal("LABEL", new ObjectAttribute(ObjectAttribute.CKA_LABEL).AttributeName);
+            Assert.Equal("TOKEN", new ObjectAttribute(ObjectAttribute.CKA_TOKEN).AttributeName);
             Assert.Equal("Unknown Attribute [0x12345]", new ObjectAttribute(0x12345).AttributeName);
         }
 

@@ -222,6 +222,7 @@ namespace Tests
             Assert.False(key.AlwaysSensitive);
             Assert.True(key.Extractable);
             Assert.False(key.NeverExtractable);
+            Assert.Null(key.WrapTemplate);
             Assert.Equal(16, key.KeyValue.Length);
             Assert.Equal("AES", key.KeyTypeName);
             Assert.Equal("AES_KEY_GEN", key.KeyGenMechanismTypeName);
@@ -258,6 +259,7 @@ namespace Tests
             Assert.Equal(CryptokiObject.CKO_PRIVATE_KEY, privateKey.ObjectClass);
             Assert.True(privateKey.Sign);
             Assert.True(publicKey.Verify);
+            Assert.Null(publicKey.WrapTemplate);
             Assert.Equal("RSA", publicKey.KeyTypeName);
             Assert.Equal("RSA_PKCS_KEY_PAIR_GEN", privateKey.KeyGenMechanismTypeName);
             Assert.Equal(CryptokiException.CKR_ATTRIBUTE_SENSITIVE, Assert.Throws<CryptokiException>(() => privateKey.PrivateExponent).ErrorCode);
@@ -295,7 +297,8 @@ namespace Tests
             Assert.Equal(curve, publicKey.ECParameters);
             Assert.Equal(curve, privateKey.ECParameters);
             Assert.Equal(new byte[] { 0x04, 0x41, 0x04 }, publicKey.ECPoint.Take(3).ToArray());
-            Assert.Equal(32, privateKey.KeyValue.Length);
+            // SoftHSM2 gives the private value without its leading zero bytes.
+            Assert.InRange(privateKey.KeyValue.Length, 1, 32);
             Assert.Equal("EC_KEY_PAIR_GEN", publicKey.KeyGenMechanismTypeName);
 
             byte[] digest = SHA256.Create().ComputeHash(Data);

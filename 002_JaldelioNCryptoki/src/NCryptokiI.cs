@@ -308,6 +308,7 @@ namespace Jaldelio.NCryptoki
 
         static private LogWriter thisInstance;
         static private Queue<Log> logMessage;
+        static private readonly object instanceLock = new object();
         /// <summary>
         /// This marks the last age-based flush. It starts at type load, so the first age check
         /// counts from then.
@@ -360,11 +361,15 @@ namespace Jaldelio.NCryptoki
             get
             {
                 // The queue is created together with the instance. WriteToLog locks on it, so
-                // going through Instance first is what makes the lock object non-null.
-                if (thisInstance == null)
+                // going through Instance first is what makes the lock object non-null. Both are
+                // made under one lock, so threads logging for the first time share one queue.
+                lock (instanceLock)
                 {
-                    thisInstance = new LogWriter();
-                    logMessage = new Queue<Log>();
+                    if (thisInstance == null)
+                    {
+                        thisInstance = new LogWriter();
+                        logMessage = new Queue<Log>();
+                    }
                 }
 
                 return thisInstance;

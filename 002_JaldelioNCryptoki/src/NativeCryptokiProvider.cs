@@ -478,7 +478,10 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
     rc = m_Natives.C_GetAttributeValue(session, hObject, ckeTemplate, template.Count);
     if (rc != 0 && rc != 17 && rc != 18)
+    {
+      FreeAttributesValues(ckeTemplate);
       return rc;
+    }
 
     pos = 0;
     foreach (ObjectAttribute attr in template)

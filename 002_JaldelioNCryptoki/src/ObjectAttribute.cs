@@ -341,8 +341,8 @@ namespace Jaldelio.NCryptoki
         }
 
         /// <summary>
-        /// Finds the first public static member whose value equals the type. Aliases and duplicate
-        /// values resolve to whichever is listed first.
+        /// Finds the first public static CKA_ member whose value equals the type. Aliases and
+        /// duplicate values resolve to whichever is listed first.
         /// </summary>
         public string AttributeName
         {
@@ -352,8 +352,12 @@ namespace Jaldelio.NCryptoki
                 MemberInfo[] members = mechanismType.GetMembers(BindingFlags.Public | BindingFlags.Static);
                 foreach (MemberInfo m in members)
                 {
+                    // Only the CKA_ constants name attributes; the CKH_ and CKF_ codes share their
+                    // values (CKH_CLOCK equals CKA_PRIVATE), so they are skipped.
+                    if (!m.Name.StartsWith("CKA_"))
+                        continue;
                     // Attributes are named with CKA_, so replacing "CKM_" does nothing here.
-                    // Substring(4) then removes the "CKA_" or "CKH_" or "CKF_" prefix.
+                    // Substring(4) then removes the "CKA_" prefix.
                     string attribName = m.Name.Replace("CKM_", String.Empty);
                     // Every public static member is read as an int field, so any non-field static
                     // member or any non-int field would fail here.

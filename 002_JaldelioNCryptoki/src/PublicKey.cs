@@ -59,13 +59,13 @@ namespace Jaldelio.NCryptoki
 
         /// <summary>
         /// CKA_WRAP_TEMPLATE is not one of the decoder's boolean cases, so its value comes back as
-        /// byte[] or null, never bool.
+        /// byte[] or null.
         /// </summary>
-        public bool WrapTemplate
+        public byte[] WrapTemplate
         {
             get
             {
-                return ((bool)Attributes[ObjectAttribute.CKA_WRAP_TEMPLATE].AttributeValue);
+                return ((byte[])Attributes[ObjectAttribute.CKA_WRAP_TEMPLATE].AttributeValue);
             }
         }
     }

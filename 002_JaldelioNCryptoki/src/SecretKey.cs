@@ -109,13 +109,12 @@ namespace Jaldelio.NCryptoki
             }
 
         }
-        public bool WrapTemplate
+        public byte[] WrapTemplate
         {
             get
             {
-                // WrapTemplate is cast to bool in the same way as the flags above. A template that
-                // is stored as another type will throw an InvalidCastException here.
-                return (Boolean)this.Attributes[(int)AttributeType.WrapTemplate].AttributeValue;
+                // The template is not a flag: its value comes back as the raw bytes, or null.
+                return (byte[])this.Attributes[(int)AttributeType.WrapTemplate].AttributeValue;
             }
 
         }

@@ -801,9 +801,9 @@ namespace Jaldelio.NCryptoki
         /// <returns></returns>
         public Int32 SetOperationState([In, MarshalAs(UnmanagedType.LPArray)] Byte[] data, Key encKey, Key autKey)
         {
-            // Both keys are dereferenced, so neither encKey nor autKey may be null even when the
-            // token needs no key.
-            return m_provider.C_SetOperationState(m_sessionId, data, encKey.Handle, autKey.Handle);
+            // A key that is not given (null) is passed as the empty handle 0.
+            return m_provider.C_SetOperationState(m_sessionId, data,
+                encKey == null ? 0 : encKey.Handle, autKey == null ? 0 : autKey.Handle);
         }
     }
 }
