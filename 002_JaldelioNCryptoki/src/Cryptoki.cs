@@ -113,13 +113,13 @@ namespace Jaldelio.NCryptoki
 
         /// <summary>
         /// The indexer keys on the numeric attribute type. The DSA public key class below uses the
-        /// same numbers for its domain parameters, so keep the two classes in step.
+        /// same attributes for its domain parameters, so keep the two classes in step.
         /// </summary>
         public byte[] Prime
         {
             get
             {
-                return (byte[])Attributes[304]
+                return (byte[])Attributes[ObjectAttribute.CKA_PRIME]
                     .AttributeValue;
             }
         }
@@ -129,7 +129,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[305].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_SUBPRIME].AttributeValue;
             }
         }
 
@@ -138,19 +138,19 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[306].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_BASE].AttributeValue;
             }
         }
 
         /// <summary>
-        /// Attribute 17 is also read as KeyValue by DSAPublicKey and ECPrivateKey, and as
+        /// CKA_VALUE is also read as KeyValue by DSAPublicKey and ECPrivateKey, and as
         /// FeatureValue by HardwareFeature.
         /// </summary>
         public byte[] KeyValue
         {
             get
             {
-                return (byte[])Attributes[17]
+                return (byte[])Attributes[ObjectAttribute.CKA_VALUE]
                     .AttributeValue;
             }
         }
@@ -172,7 +172,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[304].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_PRIME].AttributeValue;
             }
         }
 
@@ -181,7 +181,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[305].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_SUBPRIME].AttributeValue;
             }
         }
 
@@ -190,7 +190,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[306].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_BASE].AttributeValue;
             }
         }
 
@@ -199,13 +199,13 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[17].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_VALUE].AttributeValue;
             }
         }
     }
 
     /// <summary>
-    /// EC keys read 384 for ECParameters. Only the public key also exposes 385.
+    /// EC keys read CKA_ECDSA_PARAMS for ECParameters. Only the public key also exposes CKA_EC_POINT.
     /// </summary>
     [ScriptableType]
     public class ECPrivateKey : PrivateKey
@@ -220,7 +220,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[384].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_ECDSA_PARAMS].AttributeValue;
             }
         }
 
@@ -229,7 +229,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[17].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_VALUE].AttributeValue;
             }
         }
     }
@@ -247,7 +247,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[384].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_ECDSA_PARAMS].AttributeValue;
             }
         }
 
@@ -256,7 +256,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[385].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_EC_POINT].AttributeValue;
             }
         }
     }
@@ -293,7 +293,7 @@ namespace Jaldelio.NCryptoki
                 // The stored value is boxed, so unboxing with (int) throws if the token gives any
                 // other numeric type.
                 return
-                    (int)Attributes[768]
+                    (int)Attributes[ObjectAttribute.CKA_HW_FEATURE_TYPE]
                     .AttributeValue;
             }
         }
@@ -303,7 +303,7 @@ namespace Jaldelio.NCryptoki
             get
             {
                 return (byte[])
-                    Attributes[17].AttributeValue;
+                    Attributes[ObjectAttribute.CKA_VALUE].AttributeValue;
             }
         }
     }
@@ -390,7 +390,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (int)Attributes[256]
+                return (int)Attributes[ObjectAttribute.CKA_KEY_TYPE]
                     .AttributeValue;
             }
         }
@@ -439,7 +439,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (int)Attributes[358]
+                return (int)Attributes[ObjectAttribute.CKA_KEY_GEN_MECHANISM]
                     .AttributeValue;
             }
         }
@@ -477,7 +477,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (byte[])Attributes[258].AttributeValue;
+                return (byte[])Attributes[ObjectAttribute.CKA_ID].AttributeValue;
             }
         }
 
@@ -488,7 +488,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (string)Attributes[272]
+                return (string)Attributes[ObjectAttribute.CKA_START_DATE]
                     .AttributeValue;
             }
         }
@@ -497,7 +497,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (string)Attributes[273]
+                return (string)Attributes[ObjectAttribute.CKA_END_DATE]
                     .AttributeValue;
             }
         }
@@ -506,7 +506,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (bool)Attributes[268]
+                return (bool)Attributes[ObjectAttribute.CKA_DERIVE]
                     .AttributeValue;
             }
         }
@@ -515,7 +515,7 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                return (bool)Attributes[355]
+                return (bool)Attributes[ObjectAttribute.CKA_LOCAL]
                     .AttributeValue;
             }
         }

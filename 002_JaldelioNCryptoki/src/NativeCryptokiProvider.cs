@@ -361,9 +361,9 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   {
     hObject = 0;
 
-    // An empty template is refused with 208 before anything is marshalled, and hObject stays 0.
+    // An empty template is refused with CKR_TEMPLATE_INCOMPLETE before anything is marshalled, and hObject stays 0.
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -389,7 +389,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     hCopy = 0;
 
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -449,7 +449,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   public override int C_GetAttributeValue(int session, int hObject, ICollection template)
   {
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     int pos = 0;
@@ -464,9 +464,9 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     int rc;   //the return code
 
     rc = m_Natives.C_GetAttributeValue(session, hObject, ckeTemplate, template.Count);
-    // The listed codes 17 and 18 do not stop the read, so attributes that did return a length are
+    // CKR_ATTRIBUTE_SENSITIVE and CKR_ATTRIBUTE_TYPE_INVALID do not stop the read, so attributes that did return a length are
     // still fetched.
-    if (rc != 0 && rc != 17 && rc != 18)
+    if (rc != 0 && rc != CryptokiException.CKR_ATTRIBUTE_SENSITIVE && rc != CryptokiException.CKR_ATTRIBUTE_TYPE_INVALID)
       return rc;
 
     pos = 0;
@@ -477,7 +477,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
         ckeTemplate[pos].Value = NativeLibraryLoader.AllocateBuffer((int)ckeTemplate[pos].ValueLen + 1);
 
     rc = m_Natives.C_GetAttributeValue(session, hObject, ckeTemplate, template.Count);
-    if (rc != 0 && rc != 17 && rc != 18)
+    if (rc != 0 && rc != CryptokiException.CKR_ATTRIBUTE_SENSITIVE && rc != CryptokiException.CKR_ATTRIBUTE_TYPE_INVALID)
     {
       FreeAttributesValues(ckeTemplate);
       return rc;
@@ -505,7 +505,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   public override int C_SetAttributeValue(int session, int hObject, ICollection template)
   {
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -1000,7 +1000,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     key = 0;
 
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -1035,7 +1035,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     derivedKey = 0;
 
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -1063,7 +1063,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     key = 0;
 
     if (template.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
@@ -1091,9 +1091,9 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   {
     privateKey = 0;
     publicKey = 0;
-    // Both templates must be non-empty; either empty gives 208 with both outputs 0.
+    // Both templates must be non-empty; either empty gives CKR_TEMPLATE_INCOMPLETE with both outputs 0.
     if (publicKeyTemplate.Count == 0 || privateKeyTemplate.Count == 0)
-      return 208;
+      return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
     // Each array is sized from one template and filled from the other; the sizes and counts passed
     // below follow the same pairing.

@@ -14,7 +14,7 @@ namespace Jaldelio.NCryptoki
             : base(session, handle, ncry)
         {
             // This is the object class code stored in ObjectClass for private keys.
-            ObjectClass = 3; // Private Key
+            ObjectClass = CKO_PRIVATE_KEY;
         }
 
         public byte[] Subject

@@ -14,7 +14,7 @@ namespace Jaldelio.NCryptoki
             : base(session, handle, ncry)
         {
             // This is the object class code stored in ObjectClass for public keys.
-            ObjectClass = 2; // Public Key
+            ObjectClass = CKO_PUBLIC_KEY;
         }
 
         public byte[] Subject

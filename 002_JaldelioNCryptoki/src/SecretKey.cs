@@ -17,7 +17,7 @@ namespace Jaldelio.NCryptoki
         {
             // Sets the object class to 4, the value used for secret keys, so that callers can tell
             // this object apart from other key kinds.
-            ObjectClass = 4;
+            ObjectClass = CKO_SECRET_KEY;
         }
 
         public bool Encrypt
