@@ -46,7 +46,7 @@ internal sealed partial class NativeCryptokiProvider
   /// Puts a mechanism's parameter into native memory and points the mechanism at it: none for null,
   /// the bytes of a byte[], otherwise the marshalled struct. Returns the block to free after the call.
   /// </summary>
-  private static IntPtr ToStructArray(Object parameter, ref Attribute natMechanism)
+  private static IntPtr ToStructArray(Object parameter, ref RawMechanism natMechanism)
   {
     if (parameter == null)
       return IntPtr.Zero;

@@ -106,20 +106,20 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_GetInfo(CryptokiInfo info)
   {
-    KeyExchangeBlock natInfo = new KeyExchangeBlock();
+    RawInfo natInfo = new RawInfo();
 
     int rc = m_Natives.C_GetInfo(ref natInfo);
     if (rc != 0)
       return rc;
 
     // Version strings join the major and minor bytes with a looked-up separator.
-    info.Version = natInfo.Header.Major[0] + StringResources.LookupString(1653561287) + natInfo.Header.Minor[0];
+    info.Version = natInfo.CryptokiVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.CryptokiVersion.Minor[0];
     // Fixed-width text fields are decoded at full width, so any padding the library puts in them
     // stays in the string.
-    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.FirstBlob, 0, 32);
-    info.LibDescription = Encoding.UTF8.GetString(natInfo.SecondBlob, 0, 32);
-    info.LibVersion = natInfo.Trailer.Major[0] + StringResources.LookupString(1653561287) + natInfo.Trailer.Minor[0];
-    info.Flags = (int)natInfo.Length;
+    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.ManufacturerID, 0, 32);
+    info.LibDescription = Encoding.UTF8.GetString(natInfo.LibraryDescription, 0, 32);
+    info.LibVersion = natInfo.LibraryVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.LibraryVersion.Minor[0];
+    info.Flags = (int)natInfo.Flags;
 
     return rc;
   }
@@ -155,48 +155,48 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_GetSlotInfo(int slotID, SlotInfo info)
   {
-    WrappedKeyBlock natInfo = new WrappedKeyBlock();
+    RawSlotInfo natInfo = new RawSlotInfo();
 
     int rc = m_Natives.C_GetSlotInfo(slotID, ref natInfo);
     if (rc != 0)
       return rc;
 
-    info.Description = Encoding.UTF8.GetString(natInfo.Digest, 0, 64);
-    info.FirmwareVersion = natInfo.Trailer.Major[0] + StringResources.LookupString(1653561287) + natInfo.Trailer.Minor[0];
-    info.HardwareVersion = natInfo.Header.Major[0] + StringResources.LookupString(1653561287) + natInfo.Header.Minor[0];
-    info.Flags = (int)natInfo.Length;
-    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.Key, 0, 32);
+    info.Description = Encoding.UTF8.GetString(natInfo.SlotDescription, 0, 64);
+    info.FirmwareVersion = natInfo.FirmwareVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.FirmwareVersion.Minor[0];
+    info.HardwareVersion = natInfo.HardwareVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.HardwareVersion.Minor[0];
+    info.Flags = (int)natInfo.Flags;
+    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.ManufacturerID, 0, 32);
 
     return 0;
   }
 
   public override int C_GetTokenInfo(int slotID, TokenInfo info)
   {
-    SkipjackRelayXNative natInfo = new SkipjackRelayXNative();
+    RawTokenInfo natInfo = new RawTokenInfo();
 
     int rc = m_Natives.C_GetTokenInfo(slotID, ref natInfo);
     if (rc != 0)
       return rc;
 
-    info.Label = Encoding.UTF8.GetString(natInfo.KeyA, 0, 32);
-    info.FirmwareVersion = natInfo.Trailer.Major[0] + StringResources.LookupString(1653561287) + natInfo.Trailer.Minor[0];
-    info.HardwareVersion = natInfo.Header.Major[0] + StringResources.LookupString(1653561287) + natInfo.Header.Minor[0];
-    info.Flags = (int)natInfo.Value01;
-    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.KeyB, 0, 32);
-    info.FreePrivateMemory = (int)natInfo.Value11;
-    info.FreePublicMemory = (int)natInfo.Value09;
-    info.MaxPINLen = (int)natInfo.Value06;
-    info.MinPINLen = (int)natInfo.Value07;
-    info.MaxRWSessionCount = (int)natInfo.Value04;
-    info.MaxSessionCount = (int)natInfo.Value02;
-    info.Model = Encoding.UTF8.GetString(natInfo.IvA, 0, 16);
-    info.SerialNumber = Encoding.UTF8.GetString(natInfo.IvB, 0, 16);
-    info.RWSessionCount = (int)natInfo.Value05;
-    info.SessionCount = (int)natInfo.Value03;
-    info.TotalPrivateMemory = (int)natInfo.Value10;
-    info.TotalPublicMemory = (int)natInfo.Value08;
-    // UTCTime takes the whole Tag buffer, whatever its length, not a fixed width.
-    info.UTCTime = Encoding.UTF8.GetString(natInfo.Tag, 0, natInfo.Tag.Length);
+    info.Label = Encoding.UTF8.GetString(natInfo.Label, 0, 32);
+    info.FirmwareVersion = natInfo.FirmwareVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.FirmwareVersion.Minor[0];
+    info.HardwareVersion = natInfo.HardwareVersion.Major[0] + StringResources.LookupString(1653561287) + natInfo.HardwareVersion.Minor[0];
+    info.Flags = (int)natInfo.Flags;
+    info.ManufacturerID = Encoding.UTF8.GetString(natInfo.ManufacturerID, 0, 32);
+    info.FreePrivateMemory = (int)natInfo.FreePrivateMemory;
+    info.FreePublicMemory = (int)natInfo.FreePublicMemory;
+    info.MaxPINLen = (int)natInfo.MaxPinLen;
+    info.MinPINLen = (int)natInfo.MinPinLen;
+    info.MaxRWSessionCount = (int)natInfo.MaxRwSessionCount;
+    info.MaxSessionCount = (int)natInfo.MaxSessionCount;
+    info.Model = Encoding.UTF8.GetString(natInfo.Model, 0, 16);
+    info.SerialNumber = Encoding.UTF8.GetString(natInfo.SerialNumber, 0, 16);
+    info.RWSessionCount = (int)natInfo.RwSessionCount;
+    info.SessionCount = (int)natInfo.SessionCount;
+    info.TotalPrivateMemory = (int)natInfo.TotalPrivateMemory;
+    info.TotalPublicMemory = (int)natInfo.TotalPublicMemory;
+    // UTCTime takes the whole UtcTime buffer, whatever its length, not a fixed width.
+    info.UTCTime = Encoding.UTF8.GetString(natInfo.UtcTime, 0, natInfo.UtcTime.Length);
 
     return 0;
   }
@@ -240,7 +240,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_GetMechanismInfo(int slotID, int type, MechanismInfo info)
   {
-    MechanismInfo2 natInfo = new MechanismInfo2();
+    RawMechanismInfo natInfo = new RawMechanismInfo();
 
     int rc = m_Natives.C_GetMechanismInfo(slotID, type, ref natInfo);
     if (rc != 0)
@@ -517,7 +517,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_DigestInit(int session, Mechanism mechanism)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -578,7 +578,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_SignInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -639,7 +639,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_SignRecoverInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -673,7 +673,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_VerifyInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -707,7 +707,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_VerifyRecoverInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -742,7 +742,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_EncryptInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -854,7 +854,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_DecryptInit(int session, Mechanism mechanism, int key)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -964,7 +964,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
 
   public override int C_WrapKey(int session, Mechanism mechanism, int wrappingKey, int key, IList<byte> wrappedKey)
   {
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -1005,7 +1005,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
 
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -1040,7 +1040,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
 
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -1068,7 +1068,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     AttributeTemplate[] ckeTemplate = new AttributeTemplate[template.Count];
     ToStructArray(template, ckeTemplate);
 
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;
@@ -1102,7 +1102,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     ToStructArray(publicKeyTemplate, ckeTemplatePr);
     ToStructArray(privateKeyTemplate, ckeTemplatePu);
 
-    Attribute natMechanism = new Attribute();
+    RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
     natMechanism.Parameter = IntPtr.Zero;
     natMechanism.ParameterLen = 0;

@@ -73,7 +73,7 @@ internal sealed partial class NativeLibrary
         return Function<FinalizeCallback>(this.functionList.Finalize)(reserved);
     }
 
-    internal int C_GetInfo(ref KeyExchangeBlock info)
+    internal int C_GetInfo(ref RawInfo info)
     {
         return Function<GetLibraryInfoCallback>(this.functionList.GetInfo)(ref info);
     }
@@ -83,12 +83,12 @@ internal sealed partial class NativeLibrary
         return Function<GetSlotListCallback>(this.functionList.GetSlotList)(tokenPresent, slotList, ref count);
     }
 
-    internal int C_GetSlotInfo(int slotID, ref WrappedKeyBlock info)
+    internal int C_GetSlotInfo(int slotID, ref RawSlotInfo info)
     {
         return Function<GetSlotInfoCallback>(this.functionList.GetSlotInfo)(slotID, ref info);
     }
 
-    internal int C_GetTokenInfo(int slotID, ref SkipjackRelayXNative info)
+    internal int C_GetTokenInfo(int slotID, ref RawTokenInfo info)
     {
         return Function<GetTokenInfoCallback>(this.functionList.GetTokenInfo)(slotID, ref info);
     }
@@ -98,7 +98,7 @@ internal sealed partial class NativeLibrary
         return Function<GetMechanismListCallback>(this.functionList.GetMechanismList)(slotID, mechanismList, ref count);
     }
 
-    internal int C_GetMechanismInfo(int slotID, int type, ref MechanismInfo2 info)
+    internal int C_GetMechanismInfo(int slotID, int type, ref RawMechanismInfo info)
     {
         return Function<GetMechanismInfoCallback>(this.functionList.GetMechanismInfo)(slotID, type, ref info);
     }
@@ -203,7 +203,7 @@ internal sealed partial class NativeLibrary
         return Function<FindObjectsFinalCallback>(this.functionList.FindObjectsFinal)(session);
     }
 
-    internal int C_EncryptInit(int session, ref Attribute mechanism, int key)
+    internal int C_EncryptInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<SetAttributeCallback>(this.functionList.EncryptInit)(session, ref mechanism, key);
     }
@@ -223,7 +223,7 @@ internal sealed partial class NativeLibrary
         return Function<ReadBytesCallback>(this.functionList.EncryptFinal)(session, encrypted, ref encryptedLen);
     }
 
-    internal int C_DecryptInit(int session, ref Attribute mechanism, int key)
+    internal int C_DecryptInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<SetAttributeTwoCallback>(this.functionList.DecryptInit)(session, ref mechanism, key);
     }
@@ -243,7 +243,7 @@ internal sealed partial class NativeLibrary
         return Function<ReadBufferCallback>(this.functionList.DecryptFinal)(session, part, ref partLen);
     }
 
-    internal int C_DigestInit(int session, ref Attribute mechanism)
+    internal int C_DigestInit(int session, ref RawMechanism mechanism)
     {
         return Function<GetAttributeCallback>(this.functionList.DigestInit)(session, ref mechanism);
     }
@@ -268,7 +268,7 @@ internal sealed partial class NativeLibrary
         return Function<DigestCallback>(this.functionList.DigestFinal)(session, digest, ref digestLen);
     }
 
-    internal int C_SignInit(int session, ref Attribute mechanism, int key)
+    internal int C_SignInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<SignCallback>(this.functionList.SignInit)(session, ref mechanism, key);
     }
@@ -288,7 +288,7 @@ internal sealed partial class NativeLibrary
         return Function<RecoverCallback>(this.functionList.SignFinal)(session, signature, ref signatureLen);
     }
 
-    internal int C_SignRecoverInit(int session, ref Attribute mechanism, int key)
+    internal int C_SignRecoverInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<RecoverPairCallback>(this.functionList.SignRecoverInit)(session, ref mechanism, key);
     }
@@ -298,7 +298,7 @@ internal sealed partial class NativeLibrary
         return Function<WrapCallback>(this.functionList.SignRecover)(session, data, dataLen, signature, ref signatureLen);
     }
 
-    internal int C_VerifyInit(int session, ref Attribute mechanism, int key)
+    internal int C_VerifyInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<VerifyCallback>(this.functionList.VerifyInit)(session, ref mechanism, key);
     }
@@ -318,7 +318,7 @@ internal sealed partial class NativeLibrary
         return Function<ComplexFinalCallback>(this.functionList.VerifyFinal)(session, signature, signatureLen);
     }
 
-    internal int C_VerifyRecoverInit(int session, ref Attribute mechanism, int key)
+    internal int C_VerifyRecoverInit(int session, ref RawMechanism mechanism, int key)
     {
         return Function<GenerateRandomCallback>(this.functionList.VerifyRecoverInit)(session, ref mechanism, key);
     }
@@ -348,27 +348,27 @@ internal sealed partial class NativeLibrary
         return Function<GenerateKeyPairCallback>(this.functionList.DecryptVerifyUpdate)(session, encrypted, encryptedLen, part, ref partLen);
     }
 
-    internal int C_GenerateKey(int session, ref Attribute mechanism, AttributeTemplate[] template, int count, ref int key)
+    internal int C_GenerateKey(int session, ref RawMechanism mechanism, AttributeTemplate[] template, int count, ref int key)
     {
         return Function<ComplexListCallback>(this.functionList.GenerateKey)(session, ref mechanism, template, count, ref key);
     }
 
-    internal int C_GenerateKeyPair(int session, ref Attribute mechanism, AttributeTemplate[] publicTemplate, int publicCount, AttributeTemplate[] privateTemplate, int privateCount, ref int publicKey, ref int privateKey)
+    internal int C_GenerateKeyPair(int session, ref RawMechanism mechanism, AttributeTemplate[] publicTemplate, int publicCount, AttributeTemplate[] privateTemplate, int privateCount, ref int publicKey, ref int privateKey)
     {
         return Function<ComplexCallback>(this.functionList.GenerateKeyPair)(session, ref mechanism, publicTemplate, publicCount, privateTemplate, privateCount, ref publicKey, ref privateKey);
     }
 
-    internal int C_WrapKey(int session, ref Attribute mechanism, int wrappingKey, int key, byte[] wrapped, ref int wrappedLen)
+    internal int C_WrapKey(int session, ref RawMechanism mechanism, int wrappingKey, int key, byte[] wrapped, ref int wrappedLen)
     {
         return Function<ReadAttributesCallback>(this.functionList.WrapKey)(session, ref mechanism, wrappingKey, key, wrapped, ref wrappedLen);
     }
 
-    internal int C_UnwrapKey(int session, ref Attribute mechanism, int unwrappingKey, byte[] wrapped, int wrappedLen, AttributeTemplate[] template, int count, ref int key)
+    internal int C_UnwrapKey(int session, ref RawMechanism mechanism, int unwrappingKey, byte[] wrapped, int wrappedLen, AttributeTemplate[] template, int count, ref int key)
     {
         return Function<ComplexThreeCallback>(this.functionList.UnwrapKey)(session, ref mechanism, unwrappingKey, wrapped, wrappedLen, template, count, ref key);
     }
 
-    internal int C_DeriveKey(int session, ref Attribute mechanism, int baseKey, AttributeTemplate[] template, int count, ref int key)
+    internal int C_DeriveKey(int session, ref RawMechanism mechanism, int baseKey, AttributeTemplate[] template, int count, ref int key)
     {
         return Function<ComplexTwoCallback>(this.functionList.DeriveKey)(session, ref mechanism, baseKey, template, count, ref key);
     }

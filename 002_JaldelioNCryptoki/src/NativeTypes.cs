@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// CK_VERSION: one byte each for the major and the minor number.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct Handle
+internal struct RawVersion
 {
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
 	public byte[] Major;
@@ -17,7 +17,7 @@ internal struct Handle
 /// CK_MECHANISM: the mechanism type and its parameter block.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct Attribute
+internal struct RawMechanism
 {
 	public uint Mechanism;
 	public IntPtr Parameter;
@@ -39,7 +39,7 @@ internal struct AttributeTemplate
 /// CK_MECHANISM_INFO.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct MechanismInfo2
+internal struct RawMechanismInfo
 {
 	public uint MinKeySize;
 	public uint MaxKeySize;

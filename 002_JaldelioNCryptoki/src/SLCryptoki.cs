@@ -115,7 +115,7 @@ internal sealed partial class NativeLibrary : IDisposable
 	internal delegate int FinalizeCallback(IntPtr p0);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetLibraryInfoCallback(ref KeyExchangeBlock p0);
+    internal delegate int GetLibraryInfoCallback(ref RawInfo p0);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int GetSlotListCallback(bool p0, int[] p1, ref int p2);
@@ -124,16 +124,16 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int GetFunctionListCallback(out IntPtr p0);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetSlotInfoCallback(int p0, ref WrappedKeyBlock p1);
+    internal delegate int GetSlotInfoCallback(int p0, ref RawSlotInfo p1);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetTokenInfoCallback(int p0, ref SkipjackRelayXNative p1);
+    internal delegate int GetTokenInfoCallback(int p0, ref RawTokenInfo p1);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int GetMechanismListCallback(int p0, int[] p1, ref int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetMechanismInfoCallback(int p0, int p1, ref MechanismInfo2 p2);
+    internal delegate int GetMechanismInfoCallback(int p0, int p1, ref RawMechanismInfo p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int SeedRandomCallback(int p0, byte[] p1, int p2);
@@ -202,7 +202,7 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int ResetCallback(int p0);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SetAttributeCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int SetAttributeCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int EncryptPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
@@ -211,7 +211,7 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int DecryptPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SetAttributeTwoCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int SetAttributeTwoCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int ReadBufferCallback(int p0, byte[] p1, ref int p2);
@@ -226,7 +226,7 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int EncryptPairTwoCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetAttributeCallback(int p0, ref Attribute p1);
+    internal delegate int GetAttributeCallback(int p0, ref RawMechanism p1);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int DigestCallback(int p0, byte[] p1, ref int p2);
@@ -235,19 +235,19 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int SignPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SignCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int SignCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int VerifyPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int VerifyCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int VerifyCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int RecoverCallback(int p0, byte[] p1, ref int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int RecoverPairCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int RecoverPairCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int WrapCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
@@ -265,7 +265,7 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int GenerateKeyPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GenerateRandomCallback(int p0, ref Attribute p1, int p2);
+    internal delegate int GenerateRandomCallback(int p0, ref RawMechanism p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int CancelCallback(int p0, byte[] p1, int p2);
@@ -277,16 +277,16 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int SlotWaitCallback(int p0, byte[] p1, int p2);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadAttributesCallback(int p0, ref Attribute p1, int p2, int p3, byte[] p4, ref int p5);
+    internal delegate int ReadAttributesCallback(int p0, ref RawMechanism p1, int p2, int p3, byte[] p4, ref int p5);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexCallback(int p0, ref Attribute p1, AttributeTemplate[] p2, int p3, AttributeTemplate[] p4, int p5, ref int p6, ref int p7);
+    internal delegate int ComplexCallback(int p0, ref RawMechanism p1, AttributeTemplate[] p2, int p3, AttributeTemplate[] p4, int p5, ref int p6, ref int p7);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexTwoCallback(int p0, ref Attribute p1, int p2, AttributeTemplate[] p3, int p4, ref int p5);
+    internal delegate int ComplexTwoCallback(int p0, ref RawMechanism p1, int p2, AttributeTemplate[] p3, int p4, ref int p5);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexThreeCallback(int p0, ref Attribute p1, int p2, byte[] p3, int p4, AttributeTemplate[] p5, int p6, ref int p7);
+    internal delegate int ComplexThreeCallback(int p0, ref RawMechanism p1, int p2, byte[] p3, int p4, AttributeTemplate[] p5, int p6, ref int p7);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int ComplexPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
@@ -295,7 +295,7 @@ internal sealed partial class NativeLibrary : IDisposable
     internal delegate int ComplexPairTwoCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexListCallback(int p0, ref Attribute p1, AttributeTemplate[] p2, int p3, ref int p4);
+    internal delegate int ComplexListCallback(int p0, ref RawMechanism p1, AttributeTemplate[] p2, int p3, ref int p4);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int ComplexBufferCallback(int p0, byte[] p1, int p2);
@@ -331,7 +331,7 @@ internal sealed class FunctionList
 	/// This version field comes before all function pointers. Its marshalled size decides where the
 	/// first pointer sits.
 	/// </summary>
-	internal Handle Version;
+	internal RawVersion Version;
 
 	internal IntPtr Initialize;
 

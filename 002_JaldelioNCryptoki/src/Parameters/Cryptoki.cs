@@ -21,7 +21,7 @@ using Jaldelio.NCryptoki.Parameters;
 [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 internal struct NativeContextBuffer
 {
-	internal Handle Header;
+	internal RawVersion Version;
 	internal IntPtr Slot01; internal IntPtr Slot02; internal IntPtr Slot03; internal IntPtr Slot04; internal IntPtr Slot05; internal IntPtr Slot06; internal IntPtr Slot07; internal IntPtr Slot08; internal IntPtr Slot09; internal IntPtr Slot10;
 	internal IntPtr Slot11; internal IntPtr Slot12; internal IntPtr Slot13; internal IntPtr Slot14; internal IntPtr Slot15; internal IntPtr Slot16; internal IntPtr Slot17; internal IntPtr Slot18; internal IntPtr Slot19; internal IntPtr Slot20;
 	internal IntPtr Slot21; internal IntPtr Slot22; internal IntPtr Slot23; internal IntPtr Slot24; internal IntPtr Slot25; internal IntPtr Slot26; internal IntPtr Slot27; internal IntPtr Slot28; internal IntPtr Slot29; internal IntPtr Slot30;
@@ -32,65 +32,65 @@ internal struct NativeContextBuffer
 };
 
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct KeyExchangeBlock
+internal struct RawInfo
 {
-	public Handle Header;
+	public RawVersion CryptokiVersion;
 	/// <summary>
 	/// ByValArray marshals exactly SizeConst bytes inline, so the managed array has to hold at
 	/// least that many elements or marshaling fails.
 	/// </summary>
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-	public byte[] FirstBlob;
-	public uint Length;
+	public byte[] ManufacturerID;
+	public uint Flags;
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-	public byte[] SecondBlob;
-	public Handle Trailer;
+	public byte[] LibraryDescription;
+	public RawVersion LibraryVersion;
 }
 
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct WrappedKeyBlock
+internal struct RawSlotInfo
 {
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
-	internal byte[] Digest;
+	internal byte[] SlotDescription;
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-	public byte[] Key;
+	public byte[] ManufacturerID;
 	/// <summary>
-	/// With Pack = 1 this uint begins straight after the 96 bytes of Digest and Key, that is 64
-	/// plus 32, with no alignment gap.
+	/// With Pack = 1 this uint begins straight after the 96 bytes of SlotDescription and
+	/// ManufacturerID, that is 64 plus 32, with no alignment gap.
 	/// </summary>
-	internal uint Length;
-	internal Handle Header;
-	internal Handle Trailer;
+	internal uint Flags;
+	internal RawVersion HardwareVersion;
+	internal RawVersion FirmwareVersion;
 }
 [StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Unicode)]
-internal struct SkipjackRelayXNative
+internal struct RawTokenInfo
 {
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-	public byte[] KeyA;
+	public byte[] Label;
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
-	public byte[] KeyB;
+	public byte[] ManufacturerID;
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-	public byte[] IvA;
+	public byte[] Model;
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-	public byte[] IvB;
-	public uint Value01;
-	public uint Value02;
-	public uint Value03;
-	public uint Value04;
-	public uint Value05;
-	public uint Value06;
-	public uint Value07;
-	public uint Value08;
-	public uint Value09;
-	public uint Value10;
-	public uint Value11;
-	public Handle Header;
-	public Handle Trailer;
+	public byte[] SerialNumber;
+	public uint Flags;
+	public uint MaxSessionCount;
+	public uint SessionCount;
+	public uint MaxRwSessionCount;
+	public uint RwSessionCount;
+	public uint MaxPinLen;
+	public uint MinPinLen;
+	public uint TotalPublicMemory;
+	public uint FreePublicMemory;
+	public uint TotalPrivateMemory;
+	public uint FreePrivateMemory;
+	public RawVersion HardwareVersion;
+	public RawVersion FirmwareVersion;
 	/// <summary>
-	/// Tag comes after the two handles, so changing the size of Handle moves Tag's offset as well.
+	/// UtcTime comes after the two versions, so changing the size of RawVersion moves its offset as well.
 	/// </summary>
 	[MarshalAs(UnmanagedType.ByValArray, SizeConst = 16)]
-	public byte[] Tag;
+	public byte[] UtcTime;
 }
 
 namespace Jaldelio.NCryptoki.Parameters
