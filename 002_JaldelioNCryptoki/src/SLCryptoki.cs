@@ -57,23 +57,23 @@ internal sealed partial class NativeLibrary : IDisposable
     /// Loads the library and then fills the function table. A null path is rejected before any
     /// native call, and loader failures propagate as exceptions.
     /// </summary>
-    internal NativeLibrary(string str)
+    internal NativeLibrary(string library)
     {
-        if (str == null)
+        if (library == null)
         {
             throw new ArgumentNullException("library");
         }
-        this.libraryHandle = NativeLibraryLoader.LoadLibraryChecked(str);
+        this.libraryHandle = NativeLibraryLoader.LoadLibraryChecked(library);
         LoadFunctionList(out this.functionList);
     }
 
-    internal NativeLibrary(string str, bool load)
+    internal NativeLibrary(string library, bool load)
     {
-        if (str == null)
+        if (library == null)
         {
             throw new ArgumentNullException("library");
         }
-        this.libraryHandle = NativeLibraryLoader.LoadLibraryChecked(str);
+        this.libraryHandle = NativeLibraryLoader.LoadLibraryChecked(library);
         // When load is true the table comes from LoadFunctionList, otherwise from
         // ResolveFunctions. Either way functionList is assigned before the constructor returns.
         if (load)
@@ -109,208 +109,208 @@ internal sealed partial class NativeLibrary : IDisposable
     /// status code.
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-	internal delegate int InitializeCallback(InitializeArgs p0);
+	internal delegate int InitializeCallback(InitializeArgs args);
 
 	[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-	internal delegate int FinalizeCallback(IntPtr p0);
+	internal delegate int FinalizeCallback(IntPtr reserved);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetLibraryInfoCallback(ref RawInfo p0);
+    internal delegate int GetLibraryInfoCallback(ref RawInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetSlotListCallback(bool p0, int[] p1, ref int p2);
+    internal delegate int GetSlotListCallback(bool tokenPresent, int[] slotList, ref int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetFunctionListCallback(out IntPtr p0);
+    internal delegate int GetFunctionListCallback(out IntPtr functionList);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetSlotInfoCallback(int p0, ref RawSlotInfo p1);
+    internal delegate int GetSlotInfoCallback(int slotID, ref RawSlotInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetTokenInfoCallback(int p0, ref RawTokenInfo p1);
+    internal delegate int GetTokenInfoCallback(int slotID, ref RawTokenInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetMechanismListCallback(int p0, int[] p1, ref int p2);
+    internal delegate int GetMechanismListCallback(int slotID, int[] mechanismList, ref int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetMechanismInfoCallback(int p0, int p1, ref RawMechanismInfo p2);
+    internal delegate int GetMechanismInfoCallback(int slotID, int type, ref RawMechanismInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SeedRandomCallback(int p0, byte[] p1, int p2);
+    internal delegate int SeedRandomCallback(int session, byte[] seed, int seedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ProcessBufferPairCallback(int p0, byte[] p1, int p2, byte[] p3, int p4);
+    internal delegate int SetPINCallback(int session, byte[] oldPin, int oldLen, byte[] newPin, int newLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ProcessBufferPairOnlyCallback(int p0, byte[] p1, int p2, byte[] p3);
+    internal delegate int InitTokenCallback(int slotID, byte[] pin, int pinLen, byte[] label);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int CloseSessionCallback(int p0);
+    internal delegate int CloseSessionCallback(int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int OpenSessionCallback(int p0, int p1, IntPtr p2, IntPtr p3, ref int p4);
+    internal delegate int OpenSessionCallback(int slotID, int flags, IntPtr application, IntPtr notify, ref int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetSessionInfoCallback(int p0, ref RawSessionInfo p1);
+    internal delegate int GetSessionInfoCallback(int session, ref RawSessionInfo info);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetBufferCallback(int p0, byte[] p1, ref int p2);
+    internal delegate int GetOperationStateCallback(int session, byte[] state, ref int stateLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int FindObjectsCallback(int p0, AttributeTemplate[] p1, int p2, ref int p3);
+    internal delegate int CreateObjectCallback(int session, AttributeTemplate[] template, int count, ref int hObject);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int FindObjectsFinalCallback(int p0);
+    internal delegate int FindObjectsFinalCallback(int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int EncryptBlocksCallback(int p0, int p1, byte[] p2, int p3);
+    internal delegate int LoginCallback(int session, int userType, byte[] pin, int pinLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int EncryptFinalCallback(int p0);
+    internal delegate int GetFunctionStatusCallback(int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int DecryptBlocksCallback(int p0, byte[] p1, int p2, int p3, int p4);
+    internal delegate int SetOperationStateCallback(int session, byte[] state, int stateLen, int encryptionKey, int authenticationKey);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadSlotCallback(int p0, int p1);
+    internal delegate int DestroyObjectCallback(int session, int hObject);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadObjectsCallback(int p0, int p1, AttributeTemplate[] p2, int p3, ref int p4);
+    internal delegate int CopyObjectCallback(int session, int hObject, AttributeTemplate[] template, int count, ref int hCopy);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int WriteObjectsCallback(int p0, AttributeTemplate[] p1, int p2);
+    internal delegate int FindObjectsInitCallback(int session, AttributeTemplate[] template, int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadIntsCallback(int p0, int[] p1, int p2, ref int p3);
+    internal delegate int FindObjectsCallback(int session, int[] objects, int maxCount, ref int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ExchangeObjectsCallback(int p0, int p1, [In] [Out] AttributeTemplate[] p2, int p3);
+    internal delegate int GetAttributeValueCallback(int session, int hObject, [In] [Out] AttributeTemplate[] template, int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int FillObjectsCallback(int p0, int p1, AttributeTemplate[] p2, int p3);
+    internal delegate int SetAttributeValueCallback(int session, int hObject, AttributeTemplate[] template, int count);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int CountCallback(int p0, int p1, ref int p2);
+    internal delegate int GetObjectSizeCallback(int session, int hObject, ref int size);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ProcessPairCountCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DigestCallback(int session, byte[] data, int dataLen, byte[] digest, ref int digestLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadBytesCallback(int p0, byte[] p1, ref int p2);
+    internal delegate int EncryptFinalCallback(int session, byte[] encrypted, ref int encryptedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ResetCallback(int p0);
+    internal delegate int LogoutCallback(int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SetAttributeCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int EncryptInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int EncryptPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int EncryptUpdateCallback(int session, byte[] part, int partLen, byte[] encrypted, ref int encryptedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int DecryptPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DecryptCallback(int session, byte[] encrypted, int encryptedLen, byte[] data, ref int dataLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SetAttributeTwoCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int DecryptInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadBufferCallback(int p0, byte[] p1, ref int p2);
+    internal delegate int DecryptFinalCallback(int session, byte[] part, ref int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int WriteBufferCallback(int p0, byte[] p1, int p2);
+    internal delegate int InitPINCallback(int session, byte[] pin, int pinLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int PairCallback(int p0, int p1);
+    internal delegate int DigestKeyCallback(int session, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int EncryptPairTwoCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int EncryptCallback(int session, byte[] data, int dataLen, byte[] encrypted, ref int encryptedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GetAttributeCallback(int p0, ref RawMechanism p1);
+    internal delegate int DigestInitCallback(int session, ref RawMechanism mechanism);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int DigestCallback(int p0, byte[] p1, ref int p2);
+    internal delegate int DigestFinalCallback(int session, byte[] digest, ref int digestLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SignPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int SignCallback(int session, byte[] data, int dataLen, byte[] signature, ref int signatureLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SignCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int SignInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int VerifyPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int VerifyRecoverCallback(int session, byte[] signature, int signatureLen, byte[] data, ref int dataLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int VerifyCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int VerifyInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int RecoverCallback(int p0, byte[] p1, ref int p2);
+    internal delegate int SignFinalCallback(int session, byte[] signature, ref int signatureLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int RecoverPairCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int SignRecoverInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int WrapCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int SignRecoverCallback(int session, byte[] data, int dataLen, byte[] signature, ref int signatureLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int UnwrapCallback(int p0, byte[] p1, int p2);
+    internal delegate int GenerateRandomCallback(int session, byte[] random, int randomLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int DeriveCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DigestEncryptUpdateCallback(int session, byte[] part, int partLen, byte[] encrypted, ref int encryptedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GenerateCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int SignEncryptUpdateCallback(int session, byte[] part, int partLen, byte[] encrypted, ref int encryptedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GenerateKeyPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DecryptVerifyUpdateCallback(int session, byte[] encrypted, int encryptedLen, byte[] part, ref int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int GenerateRandomCallback(int p0, ref RawMechanism p1, int p2);
+    internal delegate int VerifyRecoverInitCallback(int session, ref RawMechanism mechanism, int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int CancelCallback(int p0, byte[] p1, int p2);
+    internal delegate int SignUpdateCallback(int session, byte[] part, int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int CancelPairCallback(int p0, byte[] p1, int p2, byte[] p3, int p4);
+    internal delegate int VerifyCallback(int session, byte[] data, int dataLen, byte[] signature, int signatureLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int SlotWaitCallback(int p0, byte[] p1, int p2);
+    internal delegate int VerifyUpdateCallback(int session, byte[] part, int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ReadAttributesCallback(int p0, ref RawMechanism p1, int p2, int p3, byte[] p4, ref int p5);
+    internal delegate int WrapKeyCallback(int session, ref RawMechanism mechanism, int wrappingKey, int key, byte[] wrapped, ref int wrappedLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexCallback(int p0, ref RawMechanism p1, AttributeTemplate[] p2, int p3, AttributeTemplate[] p4, int p5, ref int p6, ref int p7);
+    internal delegate int GenerateKeyPairCallback(int session, ref RawMechanism mechanism, AttributeTemplate[] publicTemplate, int publicCount, AttributeTemplate[] privateTemplate, int privateCount, ref int publicKey, ref int privateKey);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexTwoCallback(int p0, ref RawMechanism p1, int p2, AttributeTemplate[] p3, int p4, ref int p5);
+    internal delegate int DeriveKeyCallback(int session, ref RawMechanism mechanism, int baseKey, AttributeTemplate[] template, int count, ref int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexThreeCallback(int p0, ref RawMechanism p1, int p2, byte[] p3, int p4, AttributeTemplate[] p5, int p6, ref int p7);
+    internal delegate int UnwrapKeyCallback(int session, ref RawMechanism mechanism, int unwrappingKey, byte[] wrapped, int wrappedLen, AttributeTemplate[] template, int count, ref int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexPairCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DecryptUpdateCallback(int session, byte[] encrypted, int encryptedLen, byte[] part, ref int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexPairTwoCallback(int p0, byte[] p1, int p2, byte[] p3, ref int p4);
+    internal delegate int DecryptDigestUpdateCallback(int session, byte[] encrypted, int encryptedLen, byte[] part, ref int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexListCallback(int p0, ref RawMechanism p1, AttributeTemplate[] p2, int p3, ref int p4);
+    internal delegate int GenerateKeyCallback(int session, ref RawMechanism mechanism, AttributeTemplate[] template, int count, ref int key);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexBufferCallback(int p0, byte[] p1, int p2);
+    internal delegate int DigestUpdateCallback(int session, byte[] part, int partLen);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexResetCallback(int p0);
+    internal delegate int CancelFunctionCallback(int session);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexCountCallback(int p0, ref int p1, IntPtr p2);
+    internal delegate int WaitForSlotEventCallback(int flags, ref int slot, IntPtr reserved);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexCloseCallback(int p0);
+    internal delegate int CloseAllSessionsCallback(int slotID);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-    internal delegate int ComplexFinalCallback(int p0, byte[] p1, int p2);
+    internal delegate int VerifyFinalCallback(int session, byte[] signature, int signatureLen);
 }
 internal sealed class NativeUtility
 {
@@ -492,31 +492,31 @@ internal sealed class InitializeArgs
 internal sealed class NativeLibraryLoader
 {
 	[DllImport("kernel32", BestFitMapping=false, EntryPoint="LoadLibrary", SetLastError=true)]
-	internal static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string str);
+	internal static extern IntPtr LoadLibrary([MarshalAs(UnmanagedType.LPStr)] string library);
 
     [DllImport("kernel32", EntryPoint = "FreeLibrary", SetLastError = true)]
-    internal static extern bool FreeLibrary(IntPtr win32Dll);
+    internal static extern bool FreeLibrary(IntPtr module);
 
     [DllImport("kernel32", BestFitMapping=false, EntryPoint="GetProcAddress", SetLastError=true)]
-	internal static extern IntPtr GetProcAddress(IntPtr win32Dll, [MarshalAs(UnmanagedType.LPStr)] string str);
+	internal static extern IntPtr GetProcAddress(IntPtr module, [MarshalAs(UnmanagedType.LPStr)] string functionName);
 
     [DllImport("libdl", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.None, ExactSpelling = false, SetLastError = false, PreserveSig = true, EntryPoint = "dlerror")]
     internal static extern IntPtr dlerror();
 
     [DllImport("libdl", CallingConvention = CallingConvention.Cdecl, BestFitMapping = false, CharSet = CharSet.Ansi, ExactSpelling = false, SetLastError = false, PreserveSig = true, EntryPoint = "dlopen")]
-    internal static extern IntPtr dlopen(string lib, int dl);
+    internal static extern IntPtr dlopen(string library, int flags);
 
     [DllImport("libdl", CallingConvention = CallingConvention.Cdecl, ExactSpelling = false, SetLastError = false, PreserveSig = true, EntryPoint = "dlclose")]
-    internal static extern int dlclose(IntPtr win32Dll);
+    internal static extern int dlclose(IntPtr module);
 
     [DllImport("libdl", CallingConvention = CallingConvention.Cdecl, BestFitMapping = false, CharSet = CharSet.Ansi, ExactSpelling = false, SetLastError = false, PreserveSig = true, EntryPoint = "dlsym")]
-    internal static extern IntPtr dlsym(IntPtr win32Dll, string str);
+    internal static extern IntPtr dlsym(IntPtr module, string symbol);
 
     [DllImport("kernel32.dll", EntryPoint = "LocalAlloc", PreserveSig = true, SetLastError = false, ExactSpelling = false, CharSet = CharSet.None)]
-    internal static extern IntPtr LocalAlloc(int p0, int p1);
+    internal static extern IntPtr LocalAlloc(int flags, int size);
 
     [DllImport("kernel32.dll", EntryPoint = "LocalFree", PreserveSig = true, SetLastError = false, ExactSpelling = false, CharSet = CharSet.None)]
-    internal static extern IntPtr LocalFree(IntPtr p0);
+    internal static extern IntPtr LocalFree(IntPtr memory);
 
     internal static IntPtr LoadLibraryChecked(string library)
 	{
