@@ -540,7 +540,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     int pulDigestLen = 0;
     // Null buffer first to learn the digest length, then a buffer of that size; only pulDigestLen
     // bytes from the second call are appended.
-    int rc = m_Natives.C_DigestFinal(session, (byte[])null, ref pulDigestLen);
+    int rc = m_Natives.C_DigestFinal(session, null, ref pulDigestLen);
     if (rc != 0)
       return rc;
 
@@ -1095,12 +1095,10 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     if (publicKeyTemplate.Count == 0 || privateKeyTemplate.Count == 0)
       return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
-    // Each array is sized from one template and filled from the other; the sizes and counts passed
-    // below follow the same pairing.
-    AttributeTemplate[] ckeTemplatePu = new AttributeTemplate[privateKeyTemplate.Count];
-    AttributeTemplate[] ckeTemplatePr = new AttributeTemplate[publicKeyTemplate.Count];
-    ToStructArray(publicKeyTemplate, ckeTemplatePr);
-    ToStructArray(privateKeyTemplate, ckeTemplatePu);
+    AttributeTemplate[] ckeTemplatePr = new AttributeTemplate[privateKeyTemplate.Count];
+    AttributeTemplate[] ckeTemplatePu = new AttributeTemplate[publicKeyTemplate.Count];
+    ToStructArray(publicKeyTemplate, ckeTemplatePu);
+    ToStructArray(privateKeyTemplate, ckeTemplatePr);
 
     RawMechanism natMechanism = new RawMechanism();
     natMechanism.Mechanism = (uint)mechanism.MechanismType;
@@ -1112,7 +1110,7 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     int pPublicKey = 0;
     int pPrivateKey = 0;
 
-    int rc = m_Natives.C_GenerateKeyPair(session, ref natMechanism, ckeTemplatePr, publicKeyTemplate.Count, ckeTemplatePu, privateKeyTemplate.Count, ref pPublicKey, ref pPrivateKey);
+    int rc = m_Natives.C_GenerateKeyPair(session, ref natMechanism, ckeTemplatePu, publicKeyTemplate.Count, ckeTemplatePr, privateKeyTemplate.Count, ref pPublicKey, ref pPrivateKey);
 
     // Output handles are copied whatever rc is; both templates and the parameter are freed after
     // the call.
@@ -1120,8 +1118,8 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     publicKey = pPublicKey;
 
     FreeMechanismParameter(pParam);
-    FreeAttributesValues(ckeTemplatePr);
     FreeAttributesValues(ckeTemplatePu);
+    FreeAttributesValues(ckeTemplatePr);
 
     return rc;
   }

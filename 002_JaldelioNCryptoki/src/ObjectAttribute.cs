@@ -348,8 +348,8 @@ namespace Jaldelio.NCryptoki
         {
             get
             {
-                Type mechanismType = typeof(ObjectAttribute);
-                MemberInfo[] members = mechanismType.GetMembers(BindingFlags.Public | BindingFlags.Static);
+                Type attributeClass = typeof(ObjectAttribute);
+                MemberInfo[] members = attributeClass.GetMembers(BindingFlags.Public | BindingFlags.Static);
                 foreach (MemberInfo m in members)
                 {
                     // Only the CKA_ constants name attributes; the CKH_ and CKF_ codes share their
@@ -361,12 +361,11 @@ namespace Jaldelio.NCryptoki
                     string attribName = m.Name.Replace("CKM_", String.Empty);
                     // Every public static member is read as an int field, so any non-field static
                     // member or any non-int field would fail here.
-                    int attribType = (int)mechanismType.InvokeMember(attribName,
+                    int attribType = (int)attributeClass.InvokeMember(attribName,
                         BindingFlags.Static | BindingFlags.GetField | BindingFlags.Public, null, null, null);
                     if (attribType == _type)
                     {
-                        string name = attribName.Substring(4);
-                        return name;
+                        return attribName.Substring(4);
                     }
                 }
                 return "Unknown Attribute [" + String.Format("0x{0:X}", _type) + "]";

@@ -54,21 +54,21 @@ namespace Jaldelio.NCryptoki
         internal Session(Token token, Int32 flags, Object app, Delegate notify, INCryptokiMngd iface)
         {
             Int32 rv = 0;
-            Int32 rv2 = 0;
+            Int32 hSession = 0;
 
             m_provider = iface;
-            // rv2 receives the session handle from the provider; it is only meaningful when rv is
-            // zero.
-            rv = m_provider.C_OpenSession(token.Slot.SlotID, flags, out rv2);
+            // hSession receives the session handle from the provider; it is only meaningful when rv
+            // is zero.
+            rv = m_provider.C_OpenSession(token.Slot.SlotID, flags, out hSession);
 
             if (rv != 0)
                 throw new CryptokiException(rv);
 
             // The object collection is bound to the same session handle, so its lifetime follows
             // this session.
-            m_objects = new CryptokiObjects(rv2, m_provider);
+            m_objects = new CryptokiObjects(hSession, m_provider);
 
-            m_sessionId = rv2;
+            m_sessionId = hSession;
             m_flags = flags;
             m_slotId = token.Slot.SlotID;
             m_token = token;

@@ -25,7 +25,6 @@ namespace Jaldelio.NCryptoki
 
             for (int i = 0; i < length; i++)
             {
-                js.GetProperty(i);
                 // Convert.ToByte throws OverflowException for elements outside 0 to 255 and rounds
                 // fractional values.
                 toReturn[i] = Convert.ToByte(js.GetProperty(i));
