@@ -307,13 +307,13 @@ namespace Jaldelio.NCryptoki
         }
 
         static private LogWriter thisInstance;
-        static private Queue<Log> logMessage;
+        static private Queue<Log> logQueue;
         static private readonly object instanceLock = new object();
         /// <summary>
         /// This marks the last age-based flush. It starts at type load, so the first age check
         /// counts from then.
         /// </summary>
-        static private DateTime sageTime = DateTime.Now;
+        static private DateTime lastAgeFlush = DateTime.Now;
 
         static public string LogDir
         {
@@ -368,7 +368,7 @@ namespace Jaldelio.NCryptoki
                     if (thisInstance == null)
                     {
                         thisInstance = new LogWriter();
-                        logMessage = new Queue<Log>();
+                        logQueue = new Queue<Log>();
                     }
                 }
 
@@ -381,28 +381,28 @@ namespace Jaldelio.NCryptoki
         {
             Log log;
 
-            lock (logMessage)
+            lock (logQueue)
             {
                 log = new Log(message);
-                logMessage.Enqueue(log);
+                logQueue.Enqueue(log);
 
-                // The count test comes first, so when it is true IsSageTime is skipped and the age
-                // timer is not reset.
-                if (logMessage.Count >= QueueSize || IsSageTime())
+                // The count test comes first, so when it is true IsAgeFlushDue is skipped and the
+                // age timer is not reset.
+                if (logQueue.Count >= QueueSize || IsAgeFlushDue())
                 {
                     FlushToLogFile();
                 }
             }
         }
 
-        private bool IsSageTime()
+        private bool IsAgeFlushDue()
         {
             // This resets the timer only when it reports true. For example, with MaxLogAge set to
             // 30, a message arriving 31 seconds after the last flush triggers one, and the clock
             // restarts.
-            if ((DateTime.Now - sageTime).TotalSeconds >= MaxLogAge)
+            if ((DateTime.Now - lastAgeFlush).TotalSeconds >= MaxLogAge)
             {
-                sageTime = DateTime.Now;
+                lastAgeFlush = DateTime.Now;
                 return true;
             }
             return false;
@@ -414,9 +414,9 @@ namespace Jaldelio.NCryptoki
         /// </summary>
         private void FlushToLogFile()
         {
-            while (logMessage.Count > 0)
+            while (logQueue.Count > 0)
             {
-                Log log = logMessage.Dequeue();
+                Log log = logQueue.Dequeue();
                 // LogDir is joined without a separator, so it must end with one. The per-date
                 // folder must already exist, or File.Open throws. For example, "C:\logs\" becomes
                 // "C:\logs\yyyyMMdd\app.log".
