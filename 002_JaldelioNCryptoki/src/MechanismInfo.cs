@@ -46,10 +46,10 @@ namespace Jaldelio.NCryptoki
         /// The native call writes into this instance, so the type must be stored before it is made.
         /// A nonzero return code is raised as CryptokiException.
         /// </summary>
-        internal MechanismInfo(int session, int type, INCryptokiMngd ncry)
+        internal MechanismInfo(int slotID, int type, INCryptokiMngd ncry)
         {
             _mechanismType = type;
-            long ret = ncry.C_GetMechanismInfo(session, _mechanismType, this);
+            long ret = ncry.C_GetMechanismInfo(slotID, _mechanismType, this);
             if (ret != 0)
                 throw new CryptokiException(ret);
         }
