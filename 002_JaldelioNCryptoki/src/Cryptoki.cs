@@ -205,7 +205,8 @@ namespace Jaldelio.NCryptoki
     }
 
     /// <summary>
-    /// EC keys read CKA_ECDSA_PARAMS for ECParameters. Only the public key also exposes CKA_EC_POINT.
+    /// EC keys read CKA_ECDSA_PARAMS for ECParameters. Only the public key also exposes
+    /// CKA_EC_POINT.
     /// </summary>
     [ScriptableType]
     public class ECPrivateKey : PrivateKey

@@ -361,7 +361,8 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   {
     hObject = 0;
 
-    // An empty template is refused with CKR_TEMPLATE_INCOMPLETE before anything is marshalled, and hObject stays 0.
+    // An empty template is refused with CKR_TEMPLATE_INCOMPLETE before anything is marshalled, and
+    // hObject stays 0.
     if (template.Count == 0)
       return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 
@@ -464,8 +465,8 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
     int rc;   //the return code
 
     rc = m_Natives.C_GetAttributeValue(session, hObject, ckeTemplate, template.Count);
-    // CKR_ATTRIBUTE_SENSITIVE and CKR_ATTRIBUTE_TYPE_INVALID do not stop the read, so attributes that did return a length are
-    // still fetched.
+    // CKR_ATTRIBUTE_SENSITIVE and CKR_ATTRIBUTE_TYPE_INVALID do not stop the read, so attributes
+    // that did return a length are still fetched.
     if (rc != 0 && rc != CryptokiException.CKR_ATTRIBUTE_SENSITIVE && rc != CryptokiException.CKR_ATTRIBUTE_TYPE_INVALID)
       return rc;
 
@@ -1091,7 +1092,8 @@ internal sealed partial class NativeCryptokiProvider : INCryptokiMngd
   {
     privateKey = 0;
     publicKey = 0;
-    // Both templates must be non-empty; either empty gives CKR_TEMPLATE_INCOMPLETE with both outputs 0.
+    // Both templates must be non-empty; either empty gives CKR_TEMPLATE_INCOMPLETE with both
+    // outputs 0.
     if (publicKeyTemplate.Count == 0 || privateKeyTemplate.Count == 0)
       return (int)CryptokiException.CKR_TEMPLATE_INCOMPLETE;
 

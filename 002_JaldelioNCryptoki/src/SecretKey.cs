@@ -15,8 +15,8 @@ namespace Jaldelio.NCryptoki
         internal SecretKey(int slot, int token, INCryptokiMngd Cryptoki)
             : base(slot, token, Cryptoki)
         {
-            // Sets the object class to 4, the value used for secret keys, so that callers can tell
-            // this object apart from other key kinds.
+            // Sets the object class to CKO_SECRET_KEY, so that callers can tell this object apart
+            // from other key kinds.
             ObjectClass = CKO_SECRET_KEY;
         }
 
